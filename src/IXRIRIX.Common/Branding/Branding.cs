@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace IXRIRIX.Common.Branding
+{
+    public class Branding
+    {
+        #region Instance
+        public Branding(string path)
+        {
+            _settings = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+        }
+
+        public static Branding Current { get; } = new Branding(Path.Combine(AppContext.BaseDirectory, "Branding.json"));
+        #endregion
+
+        #region Properties - Fields
+        private readonly JsonElement _settings;
+        #endregion
+
+        #region Methods
+        public string[] GetStringArray(string key)
+        {
+            return _settings.GetProperty(key).EnumerateArray().Select(x => x.GetString()).ToArray();
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using IXRIRIX.Common.Extensibility.WebServer;
+using Xunit;
+
+namespace IXRIRIX.Extensibility.WebServer.Default.Tests
+{
+    public class ServerTests
+    {
+        #region Helpers
+        private class FuncHttpHandler : IHttpHandler
+        {
+            public Func<PreparedHttpRequest, PreparedHttpResponse> Handle;
+
+            public Task<PreparedHttpResponse> HandleRequest(PreparedHttpRequest request)
+            {
+                return Task.FromResult(Handle(request));
+            }
+        }
+
+        private static DefaultWebServer NewServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return new DefaultWebServer(new[] { $"http://localhost:{port}/" });
+        }
+
+        private static async Task Serve(DefaultWebServer server, Func<Task> use)
+        {
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = server.Run(cts.Token);
+                try
+                {
+                    await use();
+                }
+                finally
+                {
+                    cts.Cancel();
+                    await run.WaitAsync(TimeSpan.FromSeconds(5));
+                }
+            }
+        }
+
+        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        #endregion
+
+        [Fact]
+        public async Task ServesHttpRequestThroughRegisteredHandler()
+        {
+            var server = NewServer();
+            var body = new string('b', 3000);
+            PreparedHttpRequest received = null;
+            server.HttpHandlers.Register("/api", new FuncHttpHandler
+            {
+                Handle = request =>
+                {
+                    received = request;
+                    return new PreparedHttpResponse
+                    {
+                        StatusCode = HttpStatusCode.Created,
+                        ContentType = "text/plain",
+                        CorsHeaders = true,
+                        ExtraHeaders = new NameValueCollection { { "X-Extra", "yes" } },
+                        Body = Encoding.UTF8.GetBytes("done")
+                    };
+                }
+            });
+
+            await Serve(server, async () =>
+            {
+                var response = await Client.PostAsync(server.BaseUris[0] + "api/items?id=1", new StringContent(body));
+
+                Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+                Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.Equal("POST, GET, DELETE", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+                Assert.Equal("yes", response.Headers.GetValues("X-Extra").Single());
+                Assert.Equal("done", await response.Content.ReadAsStringAsync());
+            });
+
+            Assert.Equal("POST", received.Method);
+            Assert.Equal("/api/items?id=1", received.Url.PathAndQuery);
+            Assert.Equal(body, Encoding.UTF8.GetString(received.Body));
+        }
+
+        [Fact]
+        public async Task AnswersNotFoundWithoutHandlerAndServerErrorWhenHandlerThrows()
+        {
+            var server = NewServer();
+            server.HttpHandlers.Register("/fail", new FuncHttpHandler { Handle = request => throw new InvalidOperationException() });
+
+            await Serve(server, async () =>
+            {
+                Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync(server.BaseUris[0] + "missing")).StatusCode);
+                Assert.Equal(HttpStatusCode.InternalServerError, (await Client.GetAsync(server.BaseUris[0] + "fail")).StatusCode);
+            });
+        }
+
+        [Fact]
+        public void RouterMatchesLongestRegisteredPrefixIgnoringQuery()
+        {
+            var router = new Router<string>();
+            router.Register("/", "root");
+            router.Register("/api", "api");
+            router.Register("/api/v2", "v2");
+
+            Assert.Equal("v2", router.MatchHandlerByUrl("/api/v2/items"));
+            Assert.Equal("api", router.MatchHandlerByUrl("/api/v1?q=/api/v2"));
+            Assert.Equal("root", router.MatchHandlerByUrl("/other"));
+            Assert.Null(new Router<string>().MatchHandlerByUrl("/api"));
+        }
+
+        [Fact]
+        public void FromBrandingTakesUrlsFromShippedSettings()
+        {
+            Assert.Equal(new[] { "http://localhost:8085/" }, DefaultWebServer.FromBranding().BaseUris);
+        }
+
+        [Fact]
+        public async Task CancellingTokenEndsRun()
+        {
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = NewServer().Run(cts.Token);
+                Assert.False(run.IsCompleted);
+
+                cts.Cancel();
+                await run.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+        }
+    }
+}
