@@ -1,4 +1,4 @@
-// Example host: stands in for the IXRIRIX application, which creates the web server, registers handlers and runs it.
+// Example host: stands in for the IXRIRIX application, which is not here.
 using System;
 using System.Text;
 using System.Threading;
@@ -19,7 +19,7 @@ namespace IXRIRIX.Extensibility.WebServer.Example
             using (var cts = new CancellationTokenSource())
             {
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; cts.Cancel(); };
-                Console.WriteLine("Listening on " + string.Join(", ", server.BaseUris) + " (HTTP: echo, WebSocket: chat); Ctrl+C stops.");
+                Console.WriteLine("Listening on " + string.Join(", ", server.BaseUris));
                 await server.Run(cts.Token);
             }
         }

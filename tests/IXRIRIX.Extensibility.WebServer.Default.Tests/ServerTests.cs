@@ -4,10 +4,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using IXRIRIX.Common.Extensibility.WebServer;
+using IXRIRIX.Extensibility.WebServer.Example;
 using Xunit;
 
 namespace IXRIRIX.Extensibility.WebServer.Default.Tests
@@ -52,6 +54,13 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
         }
 
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+        private static async Task<string> Receive(ClientWebSocket ws)
+        {
+            var buffer = new byte[1024];
+            var result = await ws.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+            return Encoding.UTF8.GetString(buffer, 0, result.Count);
+        }
         #endregion
 
         [Fact]
@@ -104,6 +113,36 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
             {
                 Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync(server.BaseUris[0] + "missing")).StatusCode);
                 Assert.Equal(HttpStatusCode.InternalServerError, (await Client.GetAsync(server.BaseUris[0] + "fail")).StatusCode);
+
+                var ws = new ClientWebSocket();
+                ws.Options.CollectHttpResponseDetails = true;
+                await Assert.ThrowsAsync<WebSocketException>(() => ws.ConnectAsync(new Uri(server.BaseUris[0].Replace("http", "ws") + "missing"), CancellationToken.None));
+                Assert.Equal(HttpStatusCode.NotFound, ws.HttpStatusCode);
+            });
+        }
+
+        [Fact]
+        public async Task WebSocketRepliesReachTheNamedClientOrAllClientsOfTheHandler()
+        {
+            var server = NewServer();
+            server.WsHandlers.Register("/chat", new ChatHandler());
+            server.WsHandlers.Register("/other", new ChatHandler());
+
+            await Serve(server, async () =>
+            {
+                var clients = new[] { "chat", "chat", "other" }.Select(x => (Socket: new ClientWebSocket(), Uri: new Uri(server.BaseUris[0].Replace("http", "ws") + x))).ToArray();
+                foreach (var client in clients)
+                {
+                    await client.Socket.ConnectAsync(client.Uri, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+                    Assert.StartsWith("Welcome", await Receive(client.Socket));
+                }
+
+                await clients[1].Socket.SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, CancellationToken.None);
+                Assert.Equal("hi", await Receive(clients[0].Socket));
+                Assert.Equal("hi", await Receive(clients[1].Socket));
+
+                await clients[2].Socket.SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, CancellationToken.None);
+                Assert.Equal("own", await Receive(clients[2].Socket));
             });
         }
 
