@@ -54,11 +54,12 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
         }
 
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        private static CancellationToken Soon => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
 
         private static async Task<string> Receive(ClientWebSocket ws)
         {
             var buffer = new byte[1024];
-            var result = await ws.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+            var result = await ws.ReceiveAsync(buffer, Soon);
             return Encoding.UTF8.GetString(buffer, 0, result.Count);
         }
         #endregion
@@ -116,7 +117,7 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
 
                 var ws = new ClientWebSocket();
                 ws.Options.CollectHttpResponseDetails = true;
-                await Assert.ThrowsAsync<WebSocketException>(() => ws.ConnectAsync(new Uri(server.BaseUris[0].Replace("http", "ws") + "missing"), CancellationToken.None));
+                await Assert.ThrowsAsync<WebSocketException>(() => ws.ConnectAsync(new Uri(server.BaseUris[0].Replace("http", "ws") + "missing"), Soon));
                 Assert.Equal(HttpStatusCode.NotFound, ws.HttpStatusCode);
             });
         }
@@ -133,15 +134,15 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
                 var clients = new[] { "chat", "chat", "other" }.Select(x => (Socket: new ClientWebSocket(), Uri: new Uri(server.BaseUris[0].Replace("http", "ws") + x))).ToArray();
                 foreach (var client in clients)
                 {
-                    await client.Socket.ConnectAsync(client.Uri, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+                    await client.Socket.ConnectAsync(client.Uri, Soon);
                     Assert.StartsWith("Welcome", await Receive(client.Socket));
                 }
 
-                await clients[1].Socket.SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, CancellationToken.None);
+                await clients[1].Socket.SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, Soon);
                 Assert.Equal("hi", await Receive(clients[0].Socket));
                 Assert.Equal("hi", await Receive(clients[1].Socket));
 
-                await clients[2].Socket.SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, CancellationToken.None);
+                await clients[2].Socket.SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, Soon);
                 Assert.Equal("own", await Receive(clients[2].Socket));
             });
         }
