@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
@@ -131,19 +132,21 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
 
             await Serve(server, async () =>
             {
-                var clients = new[] { "chat", "chat", "other" }.Select(x => (Socket: new ClientWebSocket(), Uri: new Uri(server.BaseUris[0].Replace("http", "ws") + x))).ToArray();
-                foreach (var client in clients)
+                var clients = new List<ClientWebSocket>();
+                foreach (var path in new[] { "chat", "chat", "other" })
                 {
-                    await client.Socket.ConnectAsync(client.Uri, Soon);
-                    Assert.StartsWith("Welcome", await Receive(client.Socket));
+                    var client = new ClientWebSocket();
+                    await client.ConnectAsync(new Uri(server.BaseUris[0].Replace("http", "ws") + path), Soon);
+                    Assert.StartsWith("Welcome", await Receive(client));
+                    clients.Add(client);
                 }
 
-                await clients[1].Socket.SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, Soon);
-                Assert.Equal("hi", await Receive(clients[0].Socket));
-                Assert.Equal("hi", await Receive(clients[1].Socket));
+                await clients[1].SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, Soon);
+                Assert.Equal("hi", await Receive(clients[0]));
+                Assert.Equal("hi", await Receive(clients[1]));
 
-                await clients[2].Socket.SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, Soon);
-                Assert.Equal("own", await Receive(clients[2].Socket));
+                await clients[2].SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, Soon);
+                Assert.Equal("own", await Receive(clients[2]));
             });
         }
 
