@@ -8,16 +8,11 @@ namespace IXRIRIX.Common.Branding
     public class Branding
     {
         #region Instance
-        public Branding(string path)
-        {
-            _settings = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
-        }
-
-        public static Branding Current { get; } = new Branding(Path.Combine(AppContext.BaseDirectory, "Branding.json"));
+        public static Branding Current { get; } = new Branding();
         #endregion
 
         #region Properties - Fields
-        private readonly JsonElement _settings;
+        private readonly JsonElement _settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Branding.json"))).RootElement;
         #endregion
 
         #region Methods
