@@ -68,14 +68,18 @@ namespace IXRIRIX.Extensibility.WebServer.Default
         #region Http Processing
         private async Task ProcessHttpRequest(HttpListenerContext ctx, CancellationToken ct = new CancellationToken())
         {
-            var body = await ctx.Request.InputStream.ReadFullyAsync(1024);
-
-            var pReq = new PreparedHttpRequest(ctx.Request.Url, ctx.Request.HttpMethod, body, ctx.Request.Headers);
-            var pRep = await HandleHttpRequest(pReq);
-
             try
             {
+                var body = await ctx.Request.InputStream.ReadFullyAsync(1024);
+
+                var pReq = new PreparedHttpRequest(ctx.Request.Url, ctx.Request.HttpMethod, body, ctx.Request.Headers);
+                var pRep = await HandleHttpRequest(pReq);
+
                 await ctx.WritePreparedResponse(pRep);
+            }
+            catch
+            {
+                ctx.AbortResponse();
             }
             finally
             {
@@ -163,9 +167,10 @@ namespace IXRIRIX.Extensibility.WebServer.Default
         }
         public Task Run(CancellationToken ct = new CancellationToken())
         {
+            var done = new CancellationTokenSource();
             var taskSend = Task.Run(async () =>
             {
-                foreach (var msg in _messages.GetConsumingEnumerable())
+                foreach (var msg in _messages.GetConsumingEnumerable(done.Token))
                 {
                     await Context.WebSocket.SendAsync(new ArraySegment<byte>(msg.Payload), WebSocketMessageType.Text, true, ct);
                 }
@@ -196,7 +201,7 @@ namespace IXRIRIX.Extensibility.WebServer.Default
                 while (result.CloseStatus.HasValue == false);
             }, ct);
 
-            return Task.WhenAny(taskReceive, taskSend);
+            return Task.WhenAny(taskReceive, taskSend).ContinueWith(t => done.Cancel());
         }
         #endregion
 

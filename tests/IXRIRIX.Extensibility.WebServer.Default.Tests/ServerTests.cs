@@ -116,6 +116,15 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
                 Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync(server.BaseUris[0] + "missing")).StatusCode);
                 Assert.Equal(HttpStatusCode.InternalServerError, (await Client.GetAsync(server.BaseUris[0] + "fail")).StatusCode);
 
+                using (var tcp = new TcpClient("localhost", new Uri(server.BaseUris[0]).Port))
+                {
+                    await tcp.Client.SendAsync(Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: localhost\r\nContent-Length: 9\r\n\r\nhalf"));
+                    tcp.Client.Shutdown(SocketShutdown.Send);
+                    var answer = new byte[12];
+                    await tcp.Client.ReceiveAsync(answer, Soon);
+                    Assert.Equal("HTTP/1.1 500", Encoding.ASCII.GetString(answer));
+                }
+
                 var ws = new ClientWebSocket();
                 ws.Options.CollectHttpResponseDetails = true;
                 await Assert.ThrowsAsync<WebSocketException>(() => ws.ConnectAsync(new Uri(server.BaseUris[0].Replace("http", "ws") + "missing"), Soon));
@@ -132,6 +141,7 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
 
             await Serve(server, async () =>
             {
+                ThreadPool.GetAvailableThreads(out var freeThreads, out _);
                 var clients = new List<ClientWebSocket>();
                 foreach (var path in new[] { "chat", "chat", "other" })
                 {
@@ -147,6 +157,11 @@ namespace IXRIRIX.Extensibility.WebServer.Default.Tests
 
                 await clients[2].SendAsync(Encoding.UTF8.GetBytes("own"), WebSocketMessageType.Text, true, Soon);
                 Assert.Equal("own", await Receive(clients[2]));
+
+                clients.ForEach(client => client.Abort());
+                await Task.Delay(1000);
+                ThreadPool.GetAvailableThreads(out var freeThreadsAfter, out _);
+                Assert.True(freeThreadsAfter > freeThreads - clients.Count);
             });
         }
 
