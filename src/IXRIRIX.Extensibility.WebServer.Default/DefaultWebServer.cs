@@ -90,7 +90,7 @@ namespace IXRIRIX.Extensibility.WebServer.Default
         #region Websockets
         private async Task ProcessWebSocketRequest(HttpListenerContext ctx, CancellationToken ct = new CancellationToken())
         {
-            var handler = ((Router<IWebSocketHandler>)WsHandlers).MatchHandlerByUrl(ctx.Request.RawUrl);
+            var handler = WsHandlers.MatchHandlerByUrl(ctx.Request.RawUrl);
             if (handler == null)
             {
                 ctx.AbortResponse(HttpStatusCode.NotFound);
