@@ -54,11 +54,11 @@ namespace IXRIRIX.Extensibility.WebServer.Default
                     var ctx = contextTask.Result;
                     if (ctx.Request.IsWebSocketRequest)
                     {
-                        var t = Task.Run(() => ProcessWebSocketRequest(ctx, token), token);
+                        _ = Task.Run(() => ProcessWebSocketRequest(ctx, token), token);
                     }
                     else
                     {
-                        var t = Task.Run(() => ProcessHttpRequest(ctx, token), token);
+                        _ = Task.Run(() => ProcessHttpRequest(ctx, token), token);
                     }
                 }
             }
@@ -244,7 +244,7 @@ namespace IXRIRIX.Extensibility.WebServer.Default
         {
             if (_webSockets.TryGetValue(handler, out var sockets))
             {
-                sockets.TryRemove(wsClient.Id, out var socket);
+                sockets.TryRemove(wsClient.Id, out _);
             }
         }
     }
